@@ -60,7 +60,7 @@ sealed class EditorDialog : Form
     {
         // Removes 64 DPI-scaled pixels from the scroll width, with a floor of 260. At 144 DPI and
         // a client width of 680, that is 680 - 96 = 584.
-        var width = Math.Max(260, scroll.ClientSize.Width - (int)(64 * DeviceDpi / 96f));
+        var width = Math.Max(260, scroll.ClientSize.Width - (int)(64 * Ui.ScreenDpi / 96f));
         // Setting the minimum and maximum to the same width pins the panel to it. A height of 0
         // leaves the height unbounded.
         Body.MinimumSize = new(width, 0);

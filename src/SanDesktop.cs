@@ -54,10 +54,11 @@ static partial class InputRules
     {
         if (!Hex32().IsMatch(value)) return false;
         byte[] bytes = Convert.FromHexString(value);
-        // Bit 255 carries the sign of x, so it is cleared and the low 255 bits are read as y.
+        // Bit 255 carries the sign of x, so it is cleared and the low 255 bits are read as y; with
+        // the top bit clear, the little-endian two's-complement value is the unsigned one.
         bytes[31] &= 0x7f;
         BigInteger prime = (BigInteger.One << 255) - 19;
-        BigInteger y = new BigInteger(bytes, isUnsigned: true, isBigEndian: false) % prime;
+        BigInteger y = new BigInteger(bytes) % prime;
         // The curve constant d = -121665/121666 mod p, with the inverse taken as 121666^(p-2) by
         // Fermat's little theorem.
         BigInteger d = Mod(-121665 * BigInteger.ModPow(121666, prime - 2, prime), prime);

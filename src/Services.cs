@@ -115,6 +115,9 @@ internal sealed class DesktopController
     /// </summary>
     private long contextRevision;
 
+    public DesktopController(PreferenceStore store, LocalObserver observer, IConnectionAdapter adapter) =>
+        (Store, Observer, this.adapter, Prefs) = (store, observer, adapter, store.Load());
+
     public PreferenceStore Store { get; }
     public LocalObserver Observer { get; }
     public Preferences Prefs { get; }
@@ -216,7 +219,7 @@ internal sealed class DesktopController
         // An expired view is not current, but it is still retained as last-known.
         // Never upgrade it solely because a manual refresh attempt failed.
         if (Ledger is not null) Ledger = Ledger with { Status = "Stale" };
-        State = Ledger is null ? ConnectionState.Failed : ConnectionState.Mismatch;
+        State = Ledger is null ? ConnectionState.Failed : ConnectionState.Stale;
     }
 
     /// <summary>

@@ -46,17 +46,21 @@ internal static class Ui
             if ((e.State & DrawItemState.Focus) != 0)
                 e.DrawFocusRectangle();
         };
-        // Item height follows the font at the control's current DPI plus 10px padding, never under
-        // 24. A 17px font gives 27. It reruns on font or DPI change, replacing the initial value.
-        void resize() => combo.ItemHeight = Math.Max(24, (int)Math.Ceiling(combo.Font.GetHeight(combo.DeviceDpi)) + 10);
+        // Item height follows the font at the screen's DPI plus 10px padding, never under 24. A
+        // 17px font gives 27. It reruns on font change, replacing the initial value.
+        void resize() => combo.ItemHeight = Math.Max(24, (int)Math.Ceiling(combo.Font.GetHeight(Ui.ScreenDpi)) + 10);
         combo.FontChanged += (_, _) => resize();
-        combo.DpiChangedAfterParent += (_, _) => resize();
         resize();
         combo.Items.AddRange([.. values.Cast<object>()]);
         // An empty list keeps no selection, since index 0 would be out of range.
         if (combo.Items.Count > 0) combo.SelectedIndex = 0;
         return combo;
     }
+    /// <summary>
+    /// The screen's DPI, read once; Mono's controls have no per-control DeviceDpi.
+    /// </summary>
+    public static readonly float ScreenDpi = ReadScreenDpi();
+    private static float ReadScreenDpi() { using var graphics = Graphics.FromHwnd(IntPtr.Zero); return graphics.DpiX; }
     public static CheckBox Check(string text, bool value) => new() { Text = text, Checked = value, AutoSize = true, ForeColor = Theme.Text, Font = Theme.Font(10), AccessibleName = text, Margin = new Padding(0,6,0,12) };
     /// <summary>
     /// Clamping keeps the start value inside the range so the Value setter accepts it. This needs

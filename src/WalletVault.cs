@@ -256,8 +256,8 @@ internal sealed class WalletVault
             FeeNanos: root.GetProperty("fee_nanos").GetUInt64(),
             FeeSan: root.GetProperty("fee_san").GetString()!,
             Nonce: root.GetProperty("nonce").GetUInt64(),
-            OutputPath: outPath,
-            PackageJson: packageJson);
+            OutPath: outPath,
+            TxJson: packageJson);
     }
 
     public async Task<(string SolverAddress, string Signature)> SignJobSolutionAsync(

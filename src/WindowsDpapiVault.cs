@@ -88,7 +88,7 @@ internal static class WindowsDpapiVault
         var outBlob = default(DataBlob);
         try
         {
-            if (!CryptProtectData(ref inBlob, "SAN Testnet Wallet Unlock", ref entropyBlob, nint.Zero, nint.Zero, CryptProtectUiForbidden, out outBlob))
+            if (!CryptProtectData(ref inBlob, "SAN Testnet Wallet Unlock", ref entropyBlob, IntPtr.Zero, IntPtr.Zero, CryptProtectUiForbidden, out outBlob))
             {
                 throw new CryptographicException($"Windows DPAPI protect failed (Win32 error {Marshal.GetLastWin32Error()}).");
             }
@@ -104,7 +104,7 @@ internal static class WindowsDpapiVault
             CryptographicOperations.ZeroMemory(plaintext);
             Marshal.FreeHGlobal(inBlob.pbData);
             Marshal.FreeHGlobal(entropyBlob.pbData);
-            if (outBlob.pbData != nint.Zero)
+            if (outBlob.pbData != IntPtr.Zero)
             {
                 LocalFree(outBlob.pbData);
             }
@@ -121,7 +121,7 @@ internal static class WindowsDpapiVault
         {
             // Throws when the data was protected by another user or with entropy from a different
             // keystore path.
-            if (!CryptUnprotectData(ref inBlob, nint.Zero, ref entropyBlob, nint.Zero, nint.Zero, CryptProtectUiForbidden, out outBlob))
+            if (!CryptUnprotectData(ref inBlob, IntPtr.Zero, ref entropyBlob, IntPtr.Zero, IntPtr.Zero, CryptProtectUiForbidden, out outBlob))
             {
                 throw new CryptographicException($"Windows DPAPI unprotect failed (Win32 error {Marshal.GetLastWin32Error()}).");
             }
@@ -141,7 +141,7 @@ internal static class WindowsDpapiVault
         {
             Marshal.FreeHGlobal(inBlob.pbData);
             Marshal.FreeHGlobal(entropyBlob.pbData);
-            if (outBlob.pbData != nint.Zero)
+            if (outBlob.pbData != IntPtr.Zero)
             {
                 LocalFree(outBlob.pbData);
             }
