@@ -191,6 +191,32 @@ static class Dialogs
         };
         return dialog;
     }
+    public static EditorDialog Settings(DesktopController app)
+    {
+        var prefs = app.Prefs;
+        var dialog = new EditorDialog("Settings", "Saved locally in preferences.json beside the preview.", "Save settings");
+        CheckBox check(string text, bool value) { var box = Ui.Check(text, value); dialog.Body.Controls.Add(box); return box; }
+        var hide = check("Hide balances", prefs.HideBalances);
+        var large = check("Large text", prefs.LargeText);
+        var notifications = check("Show notifications", prefs.Notifications);
+        var focus = check("Strong focus outline", prefs.StrongFocus);
+        var refresh = dialog.Number("Refresh interval (seconds)", 15, 3600, prefs.RefreshSeconds);
+        var timeout = dialog.Number("Default connection timeout (seconds)", 2, 60, prefs.TimeoutSeconds);
+        var relay = dialog.Field("Testnet relay URL (HTTPS, or HTTP on loopback)", prefs.TestnetRelayUrl ?? "");
+        var keystore = dialog.Field("Active keystore file name", prefs.ActiveKeystoreName ?? "", 120);
+        dialog.Submit = () =>
+        {
+            // Empty text clears the setting; the rules accept an absent value.
+            string? relayUrl = relay.Text.Length == 0 ? null : relay.Text, keystoreName = keystore.Text.Length == 0 ? null : keystore.Text;
+            if (!InputRules.TestnetRelayUrlValid(relayUrl)) return "Use an HTTPS relay URL, or HTTP only on a loopback host, without credentials, query or fragment.";
+            if (!InputRules.SafeKeystoreFilename(keystoreName)) return "Use a bare keystore file name ending in .keystore.json.";
+            (prefs.HideBalances, prefs.LargeText, prefs.Notifications, prefs.StrongFocus) = (hide.Checked, large.Checked, notifications.Checked, focus.Checked);
+            (prefs.RefreshSeconds, prefs.TimeoutSeconds, prefs.TestnetRelayUrl, prefs.ActiveKeystoreName) = ((int)refresh.Value, (int)timeout.Value, relayUrl, keystoreName);
+            app.Save(); app.Notice("Settings saved locally.");
+            return null;
+        };
+        return dialog;
+    }
     public static EditorDialog Info(string title, string description) =>
         new(title, description, "Done") { Submit = () => null };
 }

@@ -22,7 +22,7 @@ sealed partial class MainForm : Form
         scroll.Controls.Add(page); scroll.Resize += (_, _) => FitPage(scroll);
         var nav = new StackPanel { AutoSize = false, Dock = DockStyle.Left, Width = 240, Padding = new(20), BackColor = Theme.Surface };
         nav.Controls.Add(Ui.Brand("SAN_Logo_Horizontal_Dark.png", 56));
-        foreach (var (name, build) in new (string, Action<StackPanel>)[] { ("Overview", Overview) })
+        foreach (var (name, build) in new (string, Action<StackPanel>)[] { ("Overview", Overview), ("Wallets", Wallets), ("Networks", Networks), ("Nodes", Nodes), ("Settings", Settings), ("About", About), ("Hardware", Hardware) })
             nav.Controls.Add(new ActionButton(name, () => { current = build; Rebuild(); }));
         Controls.Add(scroll); Controls.Add(nav);
         Rebuild();

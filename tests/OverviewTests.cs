@@ -1,3 +1,5 @@
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SanDesktop.Tests;
 
 public class OverviewTests
