@@ -6,8 +6,6 @@ namespace SanDesktop;
 /// </summary>
 sealed partial class MainForm
 {
-    private CancellationTokenSource? checking;
-
     private void ShowEditor(EditorDialog dialog) { using (dialog) dialog.ShowDialog(this); Rebuild(); }
 
     /// <summary>
@@ -43,17 +41,9 @@ sealed partial class MainForm
         p.Controls.Add(Ui.Actions(
             new ActionButton("Add network…", () => ShowEditor(Dialogs.Network(app)), true),
             app.Network is null ? Ui.Disabled("Edit…", "No network is selected.") : new ActionButton("Edit…", () => ShowEditor(Dialogs.Network(app, app.Network))),
-            checking is null ? new ActionButton("Check configuration", CheckConfiguration) : new ActionButton("Cancel check", () => checking.Cancel()),
+            running is null ? new ActionButton("Check configuration", () => RunCancellable(app.CheckConfigurationAsync)) : new ActionButton("Cancel check", running.Cancel),
             new ActionButton("Disconnect", () => Act(app.Disconnect))));
     }
-
-    private void CheckConfiguration() => ActAsync(async () =>
-    {
-        using var source = checking = new CancellationTokenSource();
-        Rebuild();
-        try { await app.CheckConfigurationAsync(source.Token); }
-        finally { checking = null; }
-    });
 
     private void Nodes(StackPanel p)
     {

@@ -14,7 +14,7 @@ sealed partial class MainForm : Form
     {
         this.app = app; current = Overview;
         // Text scale and focus style must be set before any control below takes its font.
-        ApplyTheme();
+        ApplyTheme(app.Prefs);
         Text = "SAN Desktop"; BackColor = Theme.Background; ForeColor = Theme.Text; Font = Theme.Font();
         ClientSize = new(1180, 780); MinimumSize = new(900, 600); StartPosition = FormStartPosition.CenterScreen;
         Icon = BrandAssets.LoadIcon() ?? Icon;
@@ -22,13 +22,13 @@ sealed partial class MainForm : Form
         scroll.Controls.Add(page); scroll.Resize += (_, _) => FitPage(scroll);
         var nav = new StackPanel { AutoSize = false, Dock = DockStyle.Left, Width = 240, Padding = new(20), BackColor = Theme.Surface };
         nav.Controls.Add(Ui.Brand("SAN_Logo_Horizontal_Dark.png", 56));
-        foreach (var (name, build) in new (string, Action<StackPanel>)[] { ("Overview", Overview), ("Wallets", Wallets), ("Networks", Networks), ("Nodes", Nodes), ("Settings", Settings), ("About", About), ("Hardware", Hardware) })
+        foreach (var (name, build) in new (string, Action<StackPanel>)[] { ("Overview", Overview), ("Wallets", Wallets), ("Networks", Networks), ("Nodes", Nodes), ("Settings", Settings), ("Observer", Observer), ("About", About), ("Hardware", Hardware) })
             nav.Controls.Add(new ActionButton(name, () => { current = build; Rebuild(); }));
         Controls.Add(scroll); Controls.Add(nav);
         Rebuild();
     }
 
-    private void ApplyTheme() { Theme.TextScale = app.Prefs.LargeText ? 1.25f : 1; Theme.StrongFocus = app.Prefs.StrongFocus; }
+    internal static void ApplyTheme(Preferences prefs) { Theme.TextScale = prefs.LargeText ? 1.25f : 1; Theme.StrongFocus = prefs.StrongFocus; }
 
     private static void FitPage(Panel scroll)
     {
@@ -54,9 +54,23 @@ sealed partial class MainForm : Form
         if (!IsDisposed) Rebuild();
     }
 
+    /// <summary>
+    /// The one long-running action at a time (a check, a verification, a relay or tool call); its
+    /// page offers Cancel while it runs.
+    /// </summary>
+    private CancellationTokenSource? running;
+
+    private void RunCancellable(Func<CancellationToken, Task> action) => ActAsync(async () =>
+    {
+        using var source = running = new CancellationTokenSource();
+        Rebuild();
+        try { await action(source.Token); }
+        finally { running = null; }
+    });
+
     private void Rebuild()
     {
-        ApplyTheme();
+        ApplyTheme(app.Prefs);
         page.SuspendLayout();
         foreach (var control in page.Controls.Cast<Control>().ToList()) control.Dispose();
         if (app.Store.Warning is not null) page.Controls.Add(Ui.Text(app.Store.Warning, 10, Theme.Amber));

@@ -3,8 +3,8 @@ namespace SanDesktop;
 internal static class Program
 {
     /// <summary>
-    /// Everything lives under the preview folder: data/ for preferences and observer state,
-    /// observer/ for the operator's verifier bundle.
+    /// Everything lives under the preview folder: data/ for preferences, wallets and observer
+    /// state, observer/ for the operator's verifier bundle.
     /// </summary>
     [STAThread]
     private static void Main()
@@ -12,8 +12,14 @@ internal static class Program
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         var root = AppContext.BaseDirectory;
-        var observer = new LocalObserver(Path.Combine(root, "observer"), Path.Combine(root, "data", "observer"), access: ObserverAccess.TakeFromEnvironment());
-        var app = new DesktopController(new PreferenceStore(Path.Combine(root, "data")), observer, new UnavailableObserverAdapter());
+        var store = new PreferenceStore(Path.Combine(root, "data"));
+        // Text scale and focus style are set before the first control, the invite dialog, is built.
+        MainForm.ApplyTheme(store.Load());
+        var (bundle, observerData) = (Path.Combine(root, "observer"), Path.Combine(root, "data", "observer"));
+        // An invite from the environment is taken once; without one, a present bundle asks for it.
+        var access = ObserverAccess.TakeFromEnvironment();
+        if (access is null && new LocalObserver(bundle, observerData).Available) access = Dialogs.ObserverInvite();
+        var app = new DesktopController(store, new LocalObserver(bundle, observerData, access: access), new UnavailableObserverAdapter());
         Application.Run(new MainForm(app));
     }
 }
