@@ -7,12 +7,13 @@ namespace SanDesktop;
 sealed partial class MainForm : Form
 {
     private readonly DesktopController app;
+    private readonly WalletVault vault;
     private readonly StackPanel page = new() { Location = new(32, 24) };
     private Action<StackPanel> current;
 
-    public MainForm(DesktopController app)
+    public MainForm(DesktopController app, WalletVault vault)
     {
-        this.app = app; current = Overview;
+        (this.app, this.vault, current) = (app, vault, Overview);
         // Text scale and focus style must be set before any control below takes its font.
         ApplyTheme(app.Prefs);
         Text = "SAN Desktop"; BackColor = Theme.Background; ForeColor = Theme.Text; Font = Theme.Font();
@@ -22,7 +23,7 @@ sealed partial class MainForm : Form
         scroll.Controls.Add(page); scroll.Resize += (_, _) => FitPage(scroll);
         var nav = new StackPanel { AutoSize = false, Dock = DockStyle.Left, Width = 240, Padding = new(20), BackColor = Theme.Surface };
         nav.Controls.Add(Ui.Brand("SAN_Logo_Horizontal_Dark.png", 56));
-        foreach (var (name, build) in new (string, Action<StackPanel>)[] { ("Overview", Overview), ("Wallets", Wallets), ("Networks", Networks), ("Nodes", Nodes), ("Settings", Settings), ("Observer", Observer), ("About", About), ("Hardware", Hardware) })
+        foreach (var (name, build) in new (string, Action<StackPanel>)[] { ("Overview", Overview), ("Wallets", Wallets), ("Networks", Networks), ("Nodes", Nodes), ("Settings", Settings), ("Observer", Observer), ("Testnet", Testnet), ("About", About), ("Hardware", Hardware) })
             nav.Controls.Add(new ActionButton(name, () => { current = build; Rebuild(); }));
         Controls.Add(scroll); Controls.Add(nav);
         Rebuild();

@@ -20,6 +20,6 @@ internal static class Program
         var access = ObserverAccess.TakeFromEnvironment();
         if (access is null && new LocalObserver(bundle, observerData).Available) access = Dialogs.ObserverInvite();
         var app = new DesktopController(store, new LocalObserver(bundle, observerData, access: access), new UnavailableObserverAdapter());
-        Application.Run(new MainForm(app));
+        Application.Run(new MainForm(app, new WalletVault(Path.Combine(root, "san-layer1.exe"), Path.Combine(root, "data", "wallets"))));
     }
 }

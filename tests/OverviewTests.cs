@@ -10,6 +10,8 @@ public class OverviewTests
         return new DesktopController(new PreferenceStore(Path.Combine(folder, "data")), new LocalObserver(Path.Combine(folder, "observer"), Path.Combine(folder, "data", "observer")), new UnavailableObserverAdapter());
     }
 
+    internal static MainForm Form(DesktopController app) => new(app, new WalletVault(Path.Combine(app.Store.DirectoryPath, "san-layer1.exe"), Path.Combine(app.Store.DirectoryPath, "wallets")));
+
     internal static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
 
     internal static void Click(Form form, string text)
@@ -22,7 +24,7 @@ public class OverviewTests
     public void DemoShowsTheDemoBalanceAndTransactions()
     {
         var app = NewApp();
-        using var form = new MainForm(app);
+        using var form = Form(app);
         form.Show();
         Assert.Contains(All(form), c => c.Text == "Unavailable");
         Click(form, "Open demo");

@@ -21,7 +21,7 @@ public class PagesTests
         Assert.Equal("This address is already configured for this network.", duplicate.Error.Text);
         Assert.False(Submit(Dialogs.Wallet(app), "Off curve", RulesTests.OffCurve));
 
-        using var form = new MainForm(app);
+        using var form = OverviewTests.Form(app);
         form.Show();
         OverviewTests.Click(form, "Wallets");
         var picker = OverviewTests.All(form).OfType<ComboBox>().Single();
@@ -91,7 +91,7 @@ public class PagesTests
         Assert.True(Submit(dialog, "http://127.0.0.1:8787", "main.keystore.json"));
         var saved = new PreferenceStore(Path.Combine(folder, "data")).Load();
         Assert.Equal(("http://127.0.0.1:8787", "main.keystore.json", true), (saved.TestnetRelayUrl, saved.ActiveKeystoreName, saved.LargeText));
-        using (new MainForm(app)) Assert.Equal(1.25f, Theme.TextScale);
+        using (OverviewTests.Form(app)) Assert.Equal(1.25f, Theme.TextScale);
         Theme.TextScale = 1;
     }
 
@@ -109,7 +109,7 @@ public class PagesTests
     [Fact]
     public void AboutShowsTheBuildAndTheExecutableHash()
     {
-        using var form = new MainForm(OverviewTests.NewApp());
+        using var form = OverviewTests.Form(OverviewTests.NewApp());
         form.Show();
         OverviewTests.Click(form, "About");
         Assert.Contains(OverviewTests.All(form), c => c.Text == BuildInfo.Version);
