@@ -144,7 +144,7 @@ sealed partial class MainForm
         dialog.Submit = () => !InputRules.PublicAddress(to.Text) ? "Enter a valid SAN public recipient address."
             : !InputRules.TryAmount(amount.Text, out _) ? "Use a positive SAN amount with at most 9 decimal places, within the uint64 nanoSAN limit." : null;
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        var (keystore, recipient, san, secret, keep, nonce) = (Keystore!, to.Text, amount.Text, passphrase.Text, remember.Checked, balance!.Nonce + 1);
+        var (keystore, recipient, san, secret, keep, nonce) = (Keystore!, to.Text, amount.Text, passphrase.Text, remember.Checked, balance!.Nonce);
         RunCancellable(async token =>
         {
             var signed = await vault.SignTransactionAsync(keystore, GenesisPath, recipient, san, nonce, secret, token);
