@@ -18,7 +18,7 @@ sealed partial class MainForm
         combo.Items.AddRange([.. items]);
         combo.SelectedItem = combo.Items.Cast<ProfileChoice>().FirstOrDefault(x => x.Id == selected);
         combo.SelectionChangeCommitted += (_, _) => { if (combo.SelectedItem is ProfileChoice choice) act(() => select(choice.Id)); };
-        var panel = new StackPanel { Margin = new(0) };
+        var panel = new StackPanel { Margin = new(0), BackColor = Color.Transparent };
         panel.Controls.Add(Ui.Text(label, 9, Theme.Text, true)); panel.Controls.Add(combo);
         return panel;
     }

@@ -31,7 +31,7 @@ sealed partial class MainForm
         var relay = Ui.Card("Relay", app.Prefs.TestnetRelayUrl);
         var code = Ui.Input("Invite code", inviteCode, 64); code.UseSystemPasswordChar = true; code.TextChanged += (_, _) => inviteCode = code.Text;
         relay.Controls.Add(Ui.Text("Invite code (64 lowercase hexadecimal characters)", 9, Theme.Text, true)); relay.Controls.Add(code);
-        relay.Controls.Add(Ui.Actions(Busy("Relay status", () => RunCancellable(async token => status = await Relay().FetchStatusAsync(token))),
+        relay.Controls.Add(Ui.Actions(Busy("Relay status", () => RunCancellable(async token => { status = await Relay().FetchStatusAsync(token); app.Notice($"Relay status read at height {status.Height}."); })),
             Busy("Download snapshot", () => RunCancellable(DownloadSnapshotAsync)), running is null ? Ui.Disabled("Cancel", "Nothing is running.") : new ActionButton("Cancel", running.Cancel)));
         if (manifest is { } m) relay.Controls.Add(Ui.Text($"Snapshot at height {m.Height} ({m.SnapshotBytes} bytes, SHA-256 {m.SnapshotSha256}) and genesis stored in data/testnet.", 9));
         p.Controls.Add(relay);
@@ -83,6 +83,7 @@ sealed partial class MainForm
         Directory.CreateDirectory(TestnetFolder);
         File.WriteAllBytes(SnapshotPath, snapshot); File.WriteAllBytes(GenesisPath, genesis);
         manifest = next;
+        app.Notice($"Snapshot at height {next.Height} verified against the manifest and stored with the genesis.");
     }
 
     private void SelectKeystore(string name)

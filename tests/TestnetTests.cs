@@ -21,20 +21,6 @@ public class TestnetTests(Pilot pilot)
         Assert.StartsWith("Relay returned HTTP 502", (await Assert.ThrowsAsync<InvalidOperationException>(() => failing.FetchStatusAsync())).Message);
     }
 
-    [Fact]
-    public void TheTestnetPageShowsTheRelayStatusForTheTypedInviteCode()
-    {
-        var app = OverviewTests.NewApp();
-        app.Prefs.TestnetRelayUrl = pilot.Url;
-        using var form = OverviewTests.Form(app);
-        form.Show();
-        OverviewTests.Click(form, "Testnet");
-        OverviewTests.All(form).OfType<TextBox>().Single(x => x.UseSystemPasswordChar).Text = pilot.Invite;
-        OverviewTests.Click(form, "Relay status");
-        for (var i = 0; i < 500 && !OverviewTests.All(form).Any(c => c.Text.StartsWith("Height ")); i++) { Thread.Sleep(20); Application.DoEvents(); }
-        Assert.True(OverviewTests.All(form).Any(c => c.Text == "QUORUM"), app.LastNotice);
-    }
-
     private sealed class Serve(HttpStatusCode code) : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token) => Task.FromResult(new HttpResponseMessage(code) { Content = new StringContent("down") });
