@@ -168,11 +168,13 @@ internal sealed class TestnetClient
 	/// Fetch the canonical snapshot and verify exact length + SHA-256 before use.
 	public async Task<byte[]> FetchVerifiedSnapshotAsync(TestnetManifest manifest, CancellationToken token = default)
 	{
-		// The manifest is validated before any request, and the declared size must be 1 byte to 64
-		// MiB.
-		if (!LocalObserver.Digest(manifest.SnapshotSha256) || manifest.SnapshotBytes <= 0 || manifest.SnapshotBytes > MaxSnapshotBytes)
+		// The manifest is validated before any request: the declared size must be 1 byte to 64
+		// MiB, and the snapshot path must resolve to the relay's own scheme, host and port.
+		Uri target = new(baseUri, manifest.SnapshotPath);
+		if (!LocalObserver.Digest(manifest.SnapshotSha256) || manifest.SnapshotBytes <= 0 || manifest.SnapshotBytes > MaxSnapshotBytes
+			|| Uri.Compare(target, baseUri, UriComponents.SchemeAndServer, UriFormat.SafeUnescaped, StringComparison.OrdinalIgnoreCase) != 0)
 			throw new ObserverFailure("MANIFEST_INVALID");
-		using HttpRequestMessage req = new(HttpMethod.Get, new Uri(baseUri, manifest.SnapshotPath));
+		using HttpRequestMessage req = new(HttpMethod.Get, target);
 		// The cap is the declared size, so a longer body stops at the stream. A shorter one is
 		// caught by the length check below.
 		byte[] bytes = await SendBoundedAsync(req, manifest.SnapshotBytes, token).ConfigureAwait(false);

@@ -17,6 +17,7 @@ public class TestnetTests(Pilot pilot)
         var manifest = await pilot.Client().FetchManifestAsync();
         Assert.Equal("SNAPSHOT_DIGEST", (await Assert.ThrowsAsync<ObserverFailure>(() => pilot.Client().FetchVerifiedSnapshotAsync(manifest with { SnapshotSha256 = new string('0', 64) }))).Message);
         Assert.Equal("INPUT_SIZE", (await Assert.ThrowsAsync<ObserverFailure>(() => pilot.Client().FetchVerifiedSnapshotAsync(manifest with { SnapshotBytes = manifest.SnapshotBytes - 1 }))).Message);
+        Assert.Equal("MANIFEST_INVALID", (await Assert.ThrowsAsync<ObserverFailure>(() => pilot.Client().FetchVerifiedSnapshotAsync(manifest with { SnapshotPath = "http://127.0.0.1:1" + manifest.SnapshotPath }))).Message);
         var failing = new TestnetClient(pilot.Url, pilot.Invite, () => new Serve(HttpStatusCode.BadGateway));
         Assert.StartsWith("Relay returned HTTP 502", (await Assert.ThrowsAsync<InvalidOperationException>(() => failing.FetchStatusAsync())).Message);
     }
