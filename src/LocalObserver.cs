@@ -129,7 +129,7 @@ internal sealed class LocalObserver
         // reported as another observer holding it.
         try { _lease = new FileStream(Path.Combine(data, "observer.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); } catch (IOException) { throw new ObserverFailure("OBSERVER_BUSY"); }
         using var lease = _lease;
-        var identity = effectiveConfig == config ? configBytes : JsonSerializer.SerializeToUtf8Bytes(effectiveConfig, (JsonSerializerOptions?)null);
+        var identity = effectiveConfig == config ? configBytes : JsonSerializer.SerializeToUtf8Bytes(effectiveConfig);
         // History is kept per SHA-256 of the bundle bytes, or of the provisioned config. A changed
         // bundle therefore starts with no previous snapshot.
         var state = Path.Combine(data, Hash(identity)); Directory.CreateDirectory(state);

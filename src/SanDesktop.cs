@@ -83,9 +83,8 @@ static partial class InputRules
 
     public static bool Name(string value)
     {
-        int length = value.Length;
         // Length counts UTF-16 code units, and any leading or trailing whitespace fails.
-        return length is > 0 and <= 60 && value == value.Trim() && !value.Any(char.IsControl);
+        return value.Length is > 0 and <= 60 && value == value.Trim() && !value.Any(char.IsControl);
     }
 
     // Empty is accepted. Otherwise a relay override is an absolute https URL,
@@ -158,8 +157,7 @@ static partial class InputRules
             return "Public identity must be empty or a valid Ed25519 public address.";
         // The node endpoint is checked through the network profile rules, so it must meet the same
         // HTTPS conditions.
-        return NetworkError(new NetworkProfile(profile.Id, profile.Name, "san-devnet-1",
-            profile.Endpoint, 15, 0, "", "", ""));
+        return NetworkError(new NetworkProfile(profile.Id, profile.Name, "san-devnet-1", profile.Endpoint));
     }
 
     // Unsigned integer arithmetic: no floating point and no possible rounding.
