@@ -133,15 +133,15 @@ internal sealed class LocalObserver
         // History is kept per SHA-256 of the bundle bytes, or of the provisioned config. A changed
         // bundle therefore starts with no previous snapshot.
         var state = Path.Combine(data, Hash(identity)); Directory.CreateDirectory(state);
-        var pathForRoot = Path.Combine(state, "last-verified.json"); var attempt = Path.Combine(state, "attempt-" + Guid.NewGuid().ToString("N"));
+        var lastVerified = Path.Combine(state, "last-verified.json"); var attempt = Path.Combine(state, "attempt-" + Guid.NewGuid().ToString("N"));
         // The verifier reads private copies, so it checks exactly the bytes that were hashed and
         // parsed here.
         Directory.CreateDirectory(attempt); File.WriteAllBytes(Path.Combine(attempt, "set.json"), set); File.WriteAllText(Path.Combine(attempt, "pin.txt"), config.CheckpointDigest); File.WriteAllBytes(Path.Combine(attempt, "snapshot.json"), bytes);
         try
         {
-            if (File.Exists(pathForRoot))
+            if (File.Exists(lastVerified))
             {
-                var previous = Read(pathForRoot, MaxSnapshot); using var old = Parse(previous); File.WriteAllBytes(Path.Combine(attempt, "previous.json"), previous);
+                var previous = Read(lastVerified, MaxSnapshot); using var old = Parse(previous); File.WriteAllBytes(Path.Combine(attempt, "previous.json"), previous);
                 // The stored snapshot is verified again before the new one is compared against it.
                 // LastTip is set here, so it still holds the previous tip if the new snapshot
                 // fails later.
@@ -154,7 +154,7 @@ internal sealed class LocalObserver
             // The file is flushed to disk and then moved over the old one, so last-verified.json
             // holds either the old or the new snapshot.
             using (var output = new FileStream(Path.Combine(attempt, "accepted.json"), FileMode.CreateNew, FileAccess.Write, FileShare.None)) { output.Write(bytes); output.Flush(true); }
-            File.Move(Path.Combine(attempt, "accepted.json"), pathForRoot, true);
+            File.Move(Path.Combine(attempt, "accepted.json"), lastVerified, true);
             return next;
         }
         finally { foreach (var name in new[] { "set.json", "pin.txt", "snapshot.json", "previous.json", "accepted.json" }) if (File.Exists(Path.Combine(attempt, name))) File.Delete(Path.Combine(attempt, name)); Directory.Delete(attempt); }

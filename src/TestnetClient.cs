@@ -39,19 +39,19 @@ internal sealed class TestnetClient
 	private HttpClient CreateClient()
 	{
 		// A factory may return null to fall back to the default handler below.
-		HttpMessageHandler? _hnd = transportFactory?.Invoke();
-		if (_hnd is null)
+		HttpMessageHandler? handler = transportFactory?.Invoke();
+		if (handler is null)
 		{
 			HttpClientHandler h = new();
 			// Redirects are off, so a 3xx reply is not a success and throws below. Decompression
 			// is off, so the bytes counted and hashed are exactly the bytes received.
 			h.AllowAutoRedirect = false; h.AutomaticDecompression = System.Net.DecompressionMethods.None;
 			h.UseCookies = false; h.UseDefaultCredentials = false;
-			_hnd = h;
+			handler = h;
 		}
 		// The new HttpClient owns the handler and disposes it, so a factory must hand out a fresh
 		// handler on every call.
-		return new HttpClient(_hnd)
+		return new HttpClient(handler)
 		{
 			Timeout = TimeSpan.FromSeconds(30),
 			MaxResponseContentBufferSize = MaxSnapshotBytes
