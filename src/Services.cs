@@ -99,7 +99,7 @@ internal sealed class UnavailableObserverAdapter : IConnectionAdapter
         // Never returns Connected or Verified: a valid profile yields Unavailable and an invalid
         // one Failed with the validation message.
         return error == null
-            ? (ConnectionState.Unavailable, "Editable profiles do not establish trust. Use the separate snapshot panel with an operator-provisioned verifier bundle; its pinned HTTPS endpoint is optional. No connection starts automatically.")
+            ? (ConnectionState.Unavailable, Capabilities.ObserverReason)
             : (ConnectionState.Failed, error);
     }
 }
@@ -240,10 +240,10 @@ internal sealed class DesktopController
         // Only counts, states and flags are exported; names, addresses and endpoints are left out.
         var bundle = new
         {
-            product = "SAN Desktop", version = "0.3.0-testnet.1", scope = "Local preview diagnostics",
+            product = "SAN Desktop", version = BuildInfo.Version, scope = "Local preview diagnostics",
             demo = Demo, state = State.ToString(), last_code = LastCheckCode,
             wallets = Prefs.Wallets.Count, networks = Prefs.Networks.Count, nodes = Prefs.Nodes.Count,
-            balance_state = BalanceStatus, observer_transport = true, signing = false,
+            balance_state = BalanceStatus, observer_transport = Capabilities.ObserverTransport, signing = Capabilities.Signing,
             runtime = Environment.Version.ToString(),
             assets_present = BrandAssets.Required.All(x => File.Exists(BrandAssets.PathFor(x))),
             privacy = "Allowlisted fields only; no names, addresses, endpoints, paths, keys, balances or log bodies"
