@@ -11,15 +11,16 @@ dotnet build src -c Release -nologo -v q
 cp "$out"/san-layer1/san-layer1.exe* "$desk"/ && cp -n "$out"/san-layer1/*.dll "$desk"/
 [ ! -f "$out/libcrypt32.so" ] || cp "$out/libcrypt32.so" "$desk"/
 # A local CA (made once, trusted machine-wide; Mono follows via ca-certificates-mono) signs the publisher's certificate.
+# Its label in the subject and file name keeps checkouts on one machine from replacing each other's CA in Mono's store.
 tls=$out/tls; mkdir -p "$tls"
 [ -f "$tls/label" ] || echo "san-pilot-$(openssl rand -hex 4)" > "$tls/label"
-host=$(cat "$tls/label").trycloudflare.com
+label=$(cat "$tls/label") && host=$label.trycloudflare.com
 if [ ! -f "$tls/cert.pem" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=SAN pilot local CA" -keyout "$tls/ca.key" -out "$tls/ca.pem" 2>/dev/null
+  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=SAN pilot local CA $label" -keyout "$tls/ca.key" -out "$tls/ca.pem" 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=$host" -keyout "$tls/key.pem" -out "$tls/cert.csr" 2>/dev/null
   openssl x509 -req -in "$tls/cert.csr" -CA "$tls/ca.pem" -CAkey "$tls/ca.key" -CAcreateserial -days 365 \
     -extfile <(echo "subjectAltName=DNS:$host") -out "$tls/cert.pem" 2>/dev/null
-  cp "$tls/ca.pem" /usr/local/share/ca-certificates/san-pilot-local-ca.crt && update-ca-certificates >/dev/null 2>&1
+  cp "$tls/ca.pem" "/usr/local/share/ca-certificates/$label-local-ca.crt" && update-ca-certificates >/dev/null 2>&1
 fi
 grep -q " $host\$" /etc/hosts || echo "127.0.0.1 $host" >> /etc/hosts
 invite=$(openssl rand -hex 32)
